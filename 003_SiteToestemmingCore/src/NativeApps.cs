@@ -45,3 +45,12 @@ public static class NativeAppCatalog
     public static NativeAppDefinition? Find(string id)
         => Apps.FirstOrDefault(app => app.Id.Equals(id, StringComparison.Ordinal));
 }
+
+/// <summary>
+/// One app whose listed executables get no internet for the child while IsBlocked is true.
+/// </summary>
+public sealed record AppInternetPermission(
+    string Id,
+    string DisplayName,
+    bool IsBlocked,
+    IReadOnlyList<string> Executables);

@@ -12,7 +12,7 @@ public static class PublicSuffixGuard
     /// Expected SHA-256 of the bundled list as lowercase hex. Replacing the list means replacing
     /// this value.
     /// </summary>
-    internal const string BundledSha256 = "aea6abb04edb8c7b4703aab645c28e1ade40a703f72d8608d7d6320b3413fc37";
+    internal const string BundledSha256 = "87d2e11f3602b504fc5dbea9218429a4ce3c0f62aa6ce7a1371024add024baed";
 
     private sealed record RuleSet(HashSet<string> Exact, HashSet<string> WildcardBases, HashSet<string> Exceptions);
 
