@@ -376,7 +376,7 @@ public sealed class ControlRequestDispatcher
         var state = _store.Read();
         var decision = _engine.Evaluate(state, domain);
         // A rule's own display name is looked up only when an explicit rule decided the result.
-        string? displayName = decision.Reason == DecisionReason.ExplicitRule &&
+        string? displayName = decision.Reason is DecisionReason.ExplicitBlock or DecisionReason.ExplicitAllow &&
             state.Rules.TryGetValue(decision.RequestKey, out var rule)
             ? rule.DisplayName
             : null;
@@ -706,10 +706,10 @@ public sealed class ControlRequestDispatcher
             string.IsNullOrWhiteSpace(state.ChildAccountSid)
                 ? null
                 : _blockedAttempts.GetLast(state.ChildAccountSid, state.ChildConfigurationRevision),
-            health: _health.Evaluate(),
-            quarantinedRules: state.QuarantinedRules.Values.OrderBy(rule => rule.DisplayName).ToArray(),
-            nativeApps: state.NativeApps.Values.OrderBy(app => app.DisplayName).ToArray(),
-            appInternetRules: state.AppInternetRules.Values.OrderBy(app => app.DisplayName).ToArray());
+            Health: _health.Evaluate(),
+            QuarantinedRules: state.QuarantinedRules.Values.OrderBy(rule => rule.DisplayName).ToArray(),
+            NativeApps: state.NativeApps.Values.OrderBy(app => app.DisplayName).ToArray(),
+            AppInternetRules: state.AppInternetRules.Values.OrderBy(app => app.DisplayName).ToArray());
     }
 
     /// <summary>

@@ -160,9 +160,10 @@ sealed class WindowsAppNetworkPlatform(ServiceOptions options) : IAppNetworkPlat
         var rules = new List<AppNetworkFilter>();
         try
         {
+            uint count;
             do
             {
-                Check(FwpmFilterEnum0(engine, enumeration, 128, out var items, out var count));
+                Check(FwpmFilterEnum0(engine, enumeration, 128, out var items, out count));
                 try
                 {
                     for (int i = 0; i < count; i++)
