@@ -289,9 +289,9 @@ public partial class MainWindow : Window
         // A category missing from the snapshot is shown checked. The guard flag makes
         // Category_Click ignore anything raised while these are written.
         GamesToggle.IsChecked = snapshot.EnabledCategories!.GetValueOrDefault(Category.Games, true);
-        SocialToggle.IsChecked = snapshot.EnabledCategories!.GetValueOrDefault(Category.Social, true);
-        VideoToggle.IsChecked = snapshot.EnabledCategories!.GetValueOrDefault(Category.Video, true);
-        AdultToggle.IsChecked = snapshot.EnabledCategories!.GetValueOrDefault(Category.Adult, true);
+        SocialToggle.IsChecked = snapshot.EnabledCategories!.GetValueOrDefault(Category.SocialMedia, true);
+        VideoToggle.IsChecked = snapshot.EnabledCategories!.GetValueOrDefault(Category.VideoStreaming, true);
+        AdultToggle.IsChecked = snapshot.EnabledCategories!.GetValueOrDefault(Category.AdultContent, true);
         _updatingControls = false;
         HealthDetailsList.ItemsSource = snapshot.Health.Items.Select(item => (item.IsHealthy ? "✓" : "!") + " " + item.DutchMessage).ToArray();
         RenderHealth(snapshot.Health);
@@ -299,11 +299,11 @@ public partial class MainWindow : Window
 
     private void RenderHealth(ProtectionHealth health)
     {
-        // Every status other than Protected or Partial, including values added later, falls
+        // Every status other than Active or Partial, including values added later, falls
         // through to the danger style.
         var (icon, background, foreground, description) = health.Status switch
         {
-            ProtectionStatus.Protected => ("✓", "PositiveSoftBrush", "PositiveBrush", "De ingestelde bescherming is gecontroleerd."),
+            ProtectionStatus.Active => ("✓", "PositiveSoftBrush", "PositiveBrush", "De ingestelde bescherming is gecontroleerd."),
             ProtectionStatus.Partial => ("!", "AttentionSoftBrush", "AttentionBrush", "Bekijk de details in Instellingen en hulp. Controleer en herstel als de melding blijft staan."),
             _ => ("×", "DangerSoftBrush", "DangerBrush", "De bescherming is niet volledig bevestigd. Controleer en herstel vóór je verdergaat.")
         };
@@ -313,7 +313,7 @@ public partial class MainWindow : Window
         StatusTitle.Text = health.DutchSummary;
         StatusDescription.Text = description;
         // A verified state needs no extra sentence; attention and error states keep guidance visible.
-        StatusDescription.Visibility = health.Status == ProtectionStatus.Protected ? Visibility.Collapsed : Visibility.Visible;
+        StatusDescription.Visibility = health.Status == ProtectionStatus.Active ? Visibility.Collapsed : Visibility.Visible;
         RailStatusTitle.Text = health.DutchSummary;
     }
 
@@ -784,8 +784,8 @@ public partial class MainWindow : Window
         try
         {
             var publicKeyPem = await File.ReadAllTextAsync(Path.Combine(AppContext.BaseDirectory, "update-public-key.pem"));
-            var verifier = new UpdateManifestVerifier(publicKeyPem, ProductDistribution.PublisherDomain);
-            var availableUpdate = await new UpdateChecker(_httpClient, verifier, ProductDistribution.ManifestUri, ProductDistribution.PublisherDomain).CheckAsync(GetCurrentVersion());
+            var verifier = new UpdateManifestVerifier(publicKeyPem, ProductDistribution.Host);
+            var availableUpdate = await new UpdateChecker(_httpClient, verifier, ProductDistribution.ManifestUri, ProductDistribution.Host).CheckAsync(GetCurrentVersion());
             _availableUpdate = availableUpdate;
             UpdateNotesText.Text = _availableUpdate.ReleaseNotes;
             // Release notes are shown only for a newer version that has notes.
@@ -828,7 +828,7 @@ public partial class MainWindow : Window
         try
         {
             var directory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SiteToestemming", "Updates");
-            var installerPath = await new VerifiedUpdateDownloader(_httpClient, ProductDistribution.PublisherDomain).DownloadAsync(_availableUpdate, directory);
+            var installerPath = await new VerifiedUpdateDownloader(_httpClient, ProductDistribution.Host).DownloadAsync(_availableUpdate, directory);
             // Close only once the elevated installer has started. A declined elevation prompt
             // throws Win32Exception 1223 (ERROR_CANCELLED), which FriendlyUpdateMessage
             // translates.

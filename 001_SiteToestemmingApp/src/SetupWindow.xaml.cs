@@ -161,9 +161,9 @@ public partial class SetupWindow : Window
         {
             var extraCategories = new List<string>();
             if (SetupGames.IsChecked == true) extraCategories.Add(Category.Games.ToString());
-            if (SetupSocial.IsChecked == true) extraCategories.Add(Category.Social.ToString());
-            if (SetupVideo.IsChecked == true) extraCategories.Add(Category.Video.ToString());
-            if (SetupAdult.IsChecked == true) extraCategories.Add(Category.Adult.ToString());
+            if (SetupSocial.IsChecked == true) extraCategories.Add(Category.SocialMedia.ToString());
+            if (SetupVideo.IsChecked == true) extraCategories.Add(Category.VideoStreaming.ToString());
+            if (SetupAdult.IsChecked == true) extraCategories.Add(Category.AdultContent.ToString());
 
             // The arguments are the verb, the SID and a comma-joined category list, which is an
             // empty string when no box is checked.

@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace SiteToestemming.App;
+
+public partial class App : Application
+{
+}
