@@ -44,7 +44,7 @@ public sealed class ControlPipeWorker(ControlRequestDispatcher dispatcher, ILogg
                 // Identification-level impersonation is enough to read the caller's token.
                 pipe.RunAsClient(() =>
                 {
-                    using var caller = WindowsIdentity.GetCurrent(TokenAccessLevels.Query);
+                    using var caller = WindowsIdentity.GetCurrent();
                     identity = Identify(caller);
                 });
                 await HandleConnectionAsync(pipe, identity!, stoppingToken);

@@ -52,6 +52,22 @@ public sealed class AppBlockingTests : IDisposable
     }
 
     [Fact]
+    public void Set_app_access_reaches_both_sides_and_reports_an_incomplete_change()
+    {
+        using var service = new ServiceHarness(_files, new FakeNetwork());
+        service.SetChild();
+        // Network recovery data that fits no stored choice stops the internet side before it
+        // changes anything; the start block is applied all the same.
+        File.WriteAllText(Path.Combine(service.Options.DataDirectory, "app-network.pending.json"),
+            JsonSerializer.Serialize(new AppNetworkTransaction("oud", "nieuw", [], [])));
+        var response = service.Send(ServiceHarness.Parent, "setAppAccess", "discord", "true");
+        Assert.Equal("app_access_incomplete", response.ErrorCode);
+        Assert.Contains("Netwerkherstelgegevens", response.ErrorMessage);
+        Assert.Equal(Blocked, _files.Security(Exe));
+        Assert.True(service.Store.Read().NativeApps["discord"].IsBlocked);
+    }
+
+    [Fact]
     public void An_added_jar_is_blocked_with_read_denied_under_the_network_id()
     {
         var jar = Path.Combine(_dir, "SKlauncher.jar");
