@@ -56,6 +56,9 @@ public sealed class ControlPipeWorker(ControlRequestDispatcher dispatcher, ILogg
             catch (Exception exception)
             {
                 logger.LogError(exception, "Control pipe connection failed.");
+                // A pipe that cannot be created or served is tried again after a pause, not in a
+                // tight loop.
+                await Task.Delay(TimeSpan.FromSeconds(1), CancellationToken.None);
             }
         }
     }
