@@ -400,7 +400,7 @@ public sealed class AppInternetManager
         return JsonSerializer.Deserialize<T>(File.ReadAllText(path))
             ?? throw new InvalidOperationException("Netwerkherstelgegevens zijn ongeldig.");
     }
-    private static void Save<T>(string path, T value)
+    internal static void Save<T>(string path, T value)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         // Write-through plus Flush(true), then a replacing move: a crash leaves either the old

@@ -102,6 +102,8 @@ public sealed class BrowserPolicyManager(ServiceOptions options)
             var slots = group.Where(slot => backups.ContainsKey(group.Key + "\\" + slot.Name)).ToArray();
             if (slots.Length == 0)
                 continue;
+            // Slots of one key share its existence and security.
+            var first = backups[group.Key + "\\" + slots[0].Name];
             using (var key = hive.CreateSubKey(group.Key, writable: true))
             {
                 foreach (var slot in slots)
@@ -118,7 +120,6 @@ public sealed class BrowserPolicyManager(ServiceOptions options)
                     }
                 }
 
-                var first = backups[group.Key + "\\" + slots[0].Name];
                 if (first.KeyExisted && first.PreviousSecurityDescriptor is { } sddl)
                 {
                     var security = new RegistrySecurity();
@@ -127,9 +128,8 @@ public sealed class BrowserPolicyManager(ServiceOptions options)
                 }
             }
 
-            var existed = backups[group.Key + "\\" + slots[0].Name].KeyExisted;
             using var check = hive.OpenSubKey(group.Key);
-            if (!existed && check is { ValueCount: 0, SubKeyCount: 0 })
+            if (!first.KeyExisted && check is { ValueCount: 0, SubKeyCount: 0 })
                 hive.DeleteSubKey(group.Key, throwOnMissingSubKey: false);
         }
     }

@@ -175,7 +175,7 @@ internal sealed class FileAppManager
                 _platform.Block(file.Security, state.ChildAccountSid!, path.EndsWith(".jar", StringComparison.OrdinalIgnoreCase))));
         }
         var pending = new AppFileTransaction(ChoiceHash(state.NativeApps), ChoiceHash(next), before, expected);
-        Save(_pending, pending);
+        AppInternetManager.Save(_pending, pending);
         try
         {
             Move(before, expected);
@@ -191,7 +191,7 @@ internal sealed class FileAppManager
         catch (Exception primary)
         {
             // Move skips files still at their old security, so only what was written is undone.
-            try { Move(expected, before); Save(_ledger, before); File.Delete(_pending); }
+            try { Move(expected, before); AppInternetManager.Save(_ledger, before); File.Delete(_pending); }
             catch (Exception cleanup)
             {
                 throw new InvalidOperationException("Appwijziging en herstel mislukt: " + primary.Message + " Herstel: " + cleanup.Message,
@@ -199,7 +199,7 @@ internal sealed class FileAppManager
             }
             throw;
         }
-        Save(_ledger, expected); File.Delete(_pending);
+        AppInternetManager.Save(_ledger, expected); File.Delete(_pending);
     }
 
     /// <summary>
@@ -256,7 +256,7 @@ internal sealed class FileAppManager
         if (choices != pending.BeforeChoices && choices != pending.AfterChoices) throw new InvalidOperationException("Appherstelgegevens passen niet bij de keuzes; herstel gestopt.");
         var keep = choices == pending.AfterChoices;
         Move(keep ? pending.Before : pending.After, keep ? pending.After : pending.Before);
-        Save(_ledger, keep ? pending.After : pending.Before); File.Delete(_pending);
+        AppInternetManager.Save(_ledger, keep ? pending.After : pending.Before); File.Delete(_pending);
     }
 
     private void Change(Action action)
@@ -270,7 +270,7 @@ internal sealed class FileAppManager
             catch (Exception error)
             {
                 _failed = true;
-                try { Save(_failure, new { Failed = true }); }
+                try { AppInternetManager.Save(_failure, new { Failed = true }); }
                 catch (Exception safety)
                 {
                     throw new InvalidOperationException("Appactie mislukt: " + error.Message + " Foutstatus kon niet worden opgeslagen.",
@@ -302,16 +302,4 @@ internal sealed class FileAppManager
 
     private static T? Load<T>(string path) where T : class
         => File.Exists(path) ? JsonSerializer.Deserialize<T>(File.ReadAllText(path)) ?? throw new InvalidOperationException("Appherstelgegevens zijn ongeldig.") : null;
-
-    private static void Save<T>(string path, T value)
-    {
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        // Write-through plus a replacing move, as in AppInternetManager.
-        using (var stream = new FileStream(path + ".tmp", FileMode.Create, FileAccess.Write, FileShare.None, 4096, FileOptions.WriteThrough))
-        {
-            JsonSerializer.Serialize(stream, value);
-            stream.Flush(true);
-        }
-        File.Move(path + ".tmp", path, true);
-    }
 }
