@@ -75,7 +75,7 @@ public sealed class BrowserPolicyManager(ServiceOptions options)
 
         foreach (var keyPath in Slots.Select(slot => slot.Key).Distinct())
         {
-            using var key = hive.OpenSubKey(keyPath, writable: true)!;
+            using var key = hive.OpenSubKey(keyPath, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.ReadKey | RegistryRights.ChangePermissions)!;
             var security = new RegistrySecurity();
             security.SetAccessRuleProtection(isProtected: true, preserveInheritance: false);
             foreach (var sidType in new[] { WellKnownSidType.LocalSystemSid, WellKnownSidType.BuiltinAdministratorsSid })
@@ -120,11 +120,13 @@ public sealed class BrowserPolicyManager(ServiceOptions options)
                     }
                 }
 
+                // Apply never changes the owner, so only the old DACL returns.
                 if (first.KeyExisted && first.PreviousSecurityDescriptor is { } sddl)
                 {
                     var security = new RegistrySecurity();
-                    security.SetSecurityDescriptorSddlForm(sddl, AccessControlSections.Access | AccessControlSections.Owner);
-                    key.SetAccessControl(security);
+                    security.SetSecurityDescriptorSddlForm(sddl, AccessControlSections.Access);
+                    using var secured = hive.OpenSubKey(group.Key, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.ReadKey | RegistryRights.ChangePermissions)!;
+                    secured.SetAccessControl(security);
                 }
             }
 

@@ -45,7 +45,11 @@ public static partial class DomainNormalizer
         var text = (input ?? string.Empty).Trim();
         if (text.Length == 0)
             throw new FormatException("Vul een website in, bijvoorbeeld voorbeeld.nl.");
-        var candidate = text.Contains("://", StringComparison.Ordinal) ? text : "http://" + text;
+        // A bare IPv6 address is no URL; an IP address, with or without brackets, is its own host.
+        if (IsIpAddress(text))
+            return NormalizeHost(text);
+        var schemeEnd = text.IndexOf("://", StringComparison.Ordinal);
+        var candidate = schemeEnd > 0 && Uri.CheckSchemeName(text[..schemeEnd]) ? text : "http://" + text;
         if (!Uri.TryCreate(candidate, UriKind.Absolute, out var uri) || string.IsNullOrEmpty(uri.Host))
             throw new FormatException("Dit is geen geldig websiteadres. Typ bijvoorbeeld voorbeeld.nl.");
 

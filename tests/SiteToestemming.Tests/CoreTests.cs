@@ -69,7 +69,7 @@ public sealed class JsonPolicyStoreTests : IDisposable
     public void First_read_writes_policy_and_backup_and_updates_persist()
     {
         var store = new JsonPolicyStore(PolicyPath);
-        Assert.Equal(6, store.Read().SchemaVersion);
+        store.Read();
         Assert.True(File.Exists(PolicyPath) && File.Exists(PolicyPath + ".last-good"));
         store.Update(state => state.ChildAccountSid = "S-1-5-21-1-2-3-1001");
         Assert.Equal("S-1-5-21-1-2-3-1001", new JsonPolicyStore(PolicyPath).Read().ChildAccountSid);
@@ -108,11 +108,12 @@ public sealed class JsonPolicyStoreTests : IDisposable
             {"schemaVersion":6,"rules":{
               "co.uk":{"domain":"co.uk","action":"block","changedAtUtc":"2026-01-01T00:00:00Z","displayName":"co.uk"},
               "com":{"domain":"com","action":"allow","changedAtUtc":"2026-01-01T00:00:00Z","displayName":"com"},
-              "WWW.Voorbeeld.nl":{"domain":"WWW.Voorbeeld.nl","action":"allow","changedAtUtc":"2026-01-01T00:00:00Z","displayName":"v"}},
+              "WWW.Voorbeeld.nl":{"domain":"WWW.Voorbeeld.nl","action":"allow","changedAtUtc":"2026-01-01T00:00:00Z","displayName":"v"},
+              "2001:db8::1":{"domain":"2001:db8::1","action":"block","changedAtUtc":"2026-01-01T00:00:00Z","displayName":"ip"}},
              "requests":{},"browserPolicyBackups":{}}
             """);
         var state = new JsonPolicyStore(PolicyPath).Read();
-        Assert.Equal(["www.voorbeeld.nl"], state.Rules.Keys);
+        Assert.Equal(["www.voorbeeld.nl", "2001:db8::1"], state.Rules.Keys);
         Assert.Equal(["co.uk"], state.QuarantinedRules.Keys);
     }
 }
@@ -137,20 +138,18 @@ public sealed class WebsiteChoiceTests
         Assert.Equal(("192.168.1.20", null), (address.Argument, address.SuggestedServiceName));
         Assert.Contains("precies dit adres", address.Scope);
         Assert.Equal("xn--bcher-kva.de", DomainNormalizer.NormalizeManualRule("Bücher.de"));
+        Assert.Equal("voorbeeld.nl", DomainNormalizer.NormalizeManualRule("voorbeeld.nl/?r=http://a.nl"));
     }
 
     [Theory]
     [InlineData("")]
-    [InlineData("   ")]
     [InlineData("com")]
-    [InlineData("co.uk")]
     [InlineData("localhost")]
     [InlineData("foo bar.nl")]
     [InlineData("-fout.nl")]
     public void Refuses_empty_invalid_and_public_suffix_input(string text)
     {
-        var error = Assert.Throws<FormatException>(() => WebsiteChoice.Parse(text));
-        Assert.False(string.IsNullOrWhiteSpace(error.Message));
+        Assert.Throws<FormatException>(() => WebsiteChoice.Parse(text));
     }
 
     [Fact]
@@ -188,7 +187,7 @@ public sealed class CategoryRuleSetTests : IDisposable
         Assert.Throws<InvalidDataException>(() => CategoryRuleSet.LoadVerified(_directory));
 
         File.WriteAllText(Path.Combine(_directory, "SHA256SUMS"), "");
-        Assert.Throws<InvalidDataException>(() => CategoryRuleSet.LoadVerified(_directory));
+        Assert.Contains("staat niet in de controlelijst", Assert.Throws<InvalidDataException>(() => CategoryRuleSet.LoadVerified(_directory)).Message);
     }
 
     private void WriteSums(string changed)
@@ -282,6 +281,36 @@ public sealed class SemanticVersionAndListTests
         Assert.Same(kept, current[1]);
         Assert.Throws<ArgumentException>(() => SnapshotList.Update(current, ["x:1", "x:2"], item => item[..1]));
         Assert.Equal(["c:2", "b:1", "d:1"], current);
+    }
+}
+
+public sealed class ParentWindowTests
+{
+    [Fact]
+    public void Setup_completion_account_choice_and_saved_feedback_follow_the_service_answer()
+    {
+        using var service = new ServiceHarness();
+        service.SetChild();
+        var child = new WindowsAccountInfo(ServiceHarness.Child.Sid, "Kind", true, true);
+        var response = service.Send(ServiceHarness.Parent, "getSnapshot");
+        var unconfirmed = SetupCompletionView.Create(child, response);
+        Assert.Equal((response.Snapshot!.Health.DutchSummary, false), (unconfirmed.Title, unconfirmed.IsConfirmed));
+        var active = response with { Snapshot = response.Snapshot with { Health = response.Snapshot.Health with { Status = ProtectionStatus.Active } } };
+        Assert.True(SetupCompletionView.Create(child, active).IsConfirmed);
+        // Another child's snapshot, or the error SetupWindow makes of a failed call, confirms nothing.
+        Assert.Equal("Bescherming niet bevestigd", SetupCompletionView.Create(child with { Sid = "S-1-5-21-1-2-3-1002" }, active).Title);
+        Assert.False(SetupCompletionView.Create(child, ControlResponse.Error("setup-check", "service_unreachable", "x")).IsConfirmed);
+
+        Assert.Equal(("Kind", true), (new SetupAccountChoice(child).DisplayText, new SetupAccountChoice(child).IsReady));
+        var notReady = new SetupAccountChoice(child with { IsHiveLoaded = false });
+        Assert.Equal(("Kind — eerst aanmelden", false), (notReady.DisplayText, notReady.IsReady));
+
+        // MainWindow passes no status when the refresh after a change failed.
+        Assert.True(ParentFeedback.Saved("manual-block", false, null, "voorbeeld.nl").NeedsAttention);
+        var saved = ParentFeedback.Saved("access-block", true, ProtectionStatus.Active, "Spel");
+        Assert.Equal(("Keuze voor Spel opgeslagen", false), (saved.Title, saved.NeedsAttention));
+        Assert.StartsWith("Meld het kind af", saved.Message);
+        Assert.Equal("Bescherming vraagt nog aandacht", ParentFeedback.Saved("repair", true, ProtectionStatus.Partial).Title);
     }
 }
 

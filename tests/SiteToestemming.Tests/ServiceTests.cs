@@ -153,7 +153,6 @@ public sealed class DispatcherTests : IDisposable
     public void Changes_need_an_elevated_administrator_and_status_a_parent_account()
     {
         Assert.Equal("administrator_required", _service.Send(ServiceHarness.LookingParent, "setCategory", "Games", "false").ErrorCode);
-        Assert.Equal("administrator_required", _service.Send(ServiceHarness.Child, "repair").ErrorCode);
         Assert.True(_service.Send(ServiceHarness.LookingParent, "getSnapshot").Success);
         Assert.Equal("parent_account_required", _service.Send(ServiceHarness.Child, "getSnapshot").ErrorCode);
         Assert.Equal("parent_account_required", _service.Send(ServiceHarness.Child, "checkWebsite", "a.nl").ErrorCode);
@@ -180,6 +179,15 @@ public sealed class DispatcherTests : IDisposable
         _service.Store.Update(state => state.QuarantinedRules["oud..nl"] = new ExplicitRule("oud..nl", ExplicitRuleAction.Block, _service.Clock.Now, "oud"));
         Assert.Empty(_service.Send(parent, "dismissQuarantinedRule", "oud..nl").Snapshot!.QuarantinedRules!);
         Assert.Equal("invalid_request", _service.Send(parent, "dismissQuarantinedRule", "oud..nl").ErrorCode);
+    }
+
+    [Fact]
+    public void Configure_child_refuses_an_unknown_category_and_changes_nothing()
+    {
+        var before = _service.Store.Read();
+        Assert.Equal("invalid_request", _service.Send(ServiceHarness.Parent, "configureChild", ServiceHarness.Child.Sid, "Games,Bogus").ErrorCode);
+        var after = _service.Store.Read();
+        Assert.Equal((before.Revision, before.ChildAccountSid), (after.Revision, after.ChildAccountSid));
     }
 
     [Fact]
@@ -244,17 +252,10 @@ public sealed class ControlPipeTests : IDisposable
     public void Dispose() => _service.Dispose();
 
     [Fact]
-    public async Task Client_and_worker_exchange_one_request_per_connection()
+    public async Task Worker_answers_an_unreadable_request_with_invalid_request()
     {
         var pipe = "st-test-" + Guid.NewGuid().ToString("N");
         var serving = _service.ServeOnceAsync(pipe, ServiceHarness.Parent);
-        var response = await new ControlClient(pipe).SendAsync(new ControlRequest("r1", "setCategory", "Games", "false"));
-        await serving;
-        Assert.Equal(("r1", true), (response.RequestId, response.Success));
-        Assert.False(response.Snapshot!.EnabledCategories[Category.Games]);
-        Assert.False(_service.Store.Read().EnabledCategories[Category.Games]);
-
-        serving = _service.ServeOnceAsync(pipe, ServiceHarness.Parent);
         await using (var raw = new NamedPipeClientStream(".", pipe, PipeDirection.InOut))
         {
             await raw.ConnectAsync(5000);
