@@ -348,7 +348,7 @@ public sealed class ControlRequestDispatcher
 
     private ControlResponse SetManualRule(ControlRequest request)
     {
-        if (!Enum.TryParse<ExplicitRuleAction>(request.Value, true, out var action))
+        if (!Enum.TryParse<ExplicitRuleAction>(request.Value, true, out var action) || !Enum.IsDefined(action))
             throw new ArgumentException("Kies toestaan of blokkeren.");
         return Mutate(request, state => _mutator.SetManualRule(state, RequiredArgument(request), action));
     }
@@ -441,6 +441,7 @@ public sealed class ControlRequestDispatcher
     {
         // Argument holds the category name and Value holds "true" or "false".
         if (!Enum.TryParse<Category>(RequiredArgument(request), true, out var category) ||
+            !Enum.IsDefined(category) ||
             !bool.TryParse(request.Value, out var enabled))
         {
             throw new ArgumentException("De categorie-instelling is ongeldig.");

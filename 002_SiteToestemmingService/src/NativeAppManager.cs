@@ -101,10 +101,10 @@ public sealed class NativeAppManager {
             RequireChild(state);
             var next = new Dictionary<string, NativeAppPermission>(state.NativeApps, StringComparer.Ordinal);
             foreach (var app in NativeAppCatalog.Apps.Where(app => next.ContainsKey(app.Id))) next[app.Id] = BuildPreset(app, next[app.Id].IsBlocked, next[app.Id]);
-            // Custom executables get fresh identity rules appended. After deduplication the last
-            // 64 are kept, so the newest rules survive the cap.
+            // Custom executables get fresh identity rules appended. Deduplication keeps each rule's
+            // last place and then the last 64 are kept, so the newest rules survive the cap.
             foreach (var app in next.Values.Where(app => app.IsBlocked && app.ExecutablePath is not null).ToArray())
-                if (File.Exists(app.ExecutablePath!)) next[app.Id] = app with { IdentityRules = app.IdentityRules.Concat(_platform.IdentifyFiles([app.ExecutablePath!])).Distinct(StringComparer.Ordinal).TakeLast(64).ToArray() };
+                if (File.Exists(app.ExecutablePath!)) next[app.Id] = app with { IdentityRules = app.IdentityRules.Concat(_platform.IdentifyFiles([app.ExecutablePath!])).Reverse().Distinct(StringComparer.Ordinal).Reverse().TakeLast(64).ToArray() };
             Commit(state, next);
         }
     }
@@ -217,9 +217,9 @@ public sealed class NativeAppManager {
             var files = FindPresetFiles(app).Take(32).ToArray();
             rules.AddRange(_platform.IdentifyFiles(files));
         }
-        // Previous rules come first and new ones are appended, so TakeLast(64) drops the oldest.
-        // For example, 60 old rules plus 10 new keeps the last 64.
-        return new(app.Id, app.DisplayName, blocked, rules.Distinct(StringComparer.Ordinal).TakeLast(64).ToArray());
+        // Previous rules come first and new ones are appended; a repeated rule keeps its last place,
+        // so TakeLast(64) drops the oldest. For example, 60 old rules plus 10 new keeps the last 64.
+        return new(app.Id, app.DisplayName, blocked, rules.AsEnumerable().Reverse().Distinct(StringComparer.Ordinal).Reverse().TakeLast(64).ToArray());
     }
 
     private IEnumerable<string> FindPresetFiles(NativeAppDefinition app) {
