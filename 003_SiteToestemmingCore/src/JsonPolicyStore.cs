@@ -71,10 +71,10 @@ public sealed class JsonPolicyStore : IPolicyStore
 
             return current.State;
         }
-        catch (Exception ex) when (ex is JsonException or IOException)
+        catch (JsonException ex)
         {
-            // An unreadable main file falls back to the backup, which is then written back as the
-            // main file.
+            // A damaged main file falls back to the backup, which is then written back as the
+            // main file. An IO error (a locked file, a failed rewrite) is not damage and is thrown.
             if (!File.Exists(_backupPath))
                 throw new InvalidDataException("Het beleid is beschadigd en er is geen herstelkopie.", ex);
 

@@ -49,7 +49,7 @@ public sealed class PolicyEngine
         var domainAllow = FindMatchingRule(state, normalized, ExplicitRuleAction.Allow);
         var allow = serviceAllow ?? domainAllow;
         if (allow is not null)
-            return Build(state, true, DecisionReason.ExplicitAllow, normalized, service, service?.Category, service is null ? allow.Domain : $"service:{service.Id}", service?.DisplayName ?? allow.DisplayName);
+            return Build(state, true, DecisionReason.ExplicitAllow, normalized, service, service?.Category, serviceAllow is null ? allow.Domain : $"service:{service!.Id}", service?.DisplayName ?? allow.DisplayName);
         // A category absent from EnabledCategories counts as restricted, so categories missing
         // from stored state block by default.
         if (service is { } restricted && state.EnabledCategories.GetValueOrDefault(restricted.Category, true))

@@ -1,3 +1,5 @@
+using System.Globalization;
+using System.Numerics;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Text.RegularExpressions;
@@ -90,9 +92,10 @@ public readonly partial record struct SemanticVersion(int Major, int Minor, int 
     private static int CompareIdentifier(string left, string right)
     {
         // Numeric identifiers compare by value (2 < 10) and rank below alphanumeric ones (1 <
-        // beta). Other identifiers compare ordinally by character code.
-        var leftIsNumeric = int.TryParse(left, out var leftValue);
-        var rightIsNumeric = int.TryParse(right, out var rightValue);
+        // beta); only digits make a numeric identifier, of any length. Other identifiers compare
+        // ordinally by character code.
+        var leftIsNumeric = BigInteger.TryParse(left, NumberStyles.None, CultureInfo.InvariantCulture, out var leftValue);
+        var rightIsNumeric = BigInteger.TryParse(right, NumberStyles.None, CultureInfo.InvariantCulture, out var rightValue);
         if (leftIsNumeric && rightIsNumeric)
         {
             return leftValue.CompareTo(rightValue);

@@ -33,9 +33,9 @@ public sealed class PolicyEngineTests
         decision = _engine.Evaluate(State(Rule("service:youtube", ExplicitRuleAction.Block), Rule("m.youtube.com", ExplicitRuleAction.Allow)), "m.youtube.com");
         Assert.Equal((DecisionReason.ExplicitBlock, "service:youtube"), (decision.Reason, decision.RequestKey));
 
-        // An explicit allow beats the restricted category.
+        // An explicit allow beats the restricted category; a domain allow is named by its domain.
         decision = _engine.Evaluate(State(Rule("youtube.com", ExplicitRuleAction.Allow)), "www.youtube.com");
-        Assert.Equal((true, DecisionReason.ExplicitAllow, "service:youtube"), (decision.IsAllowed, decision.Reason, decision.RequestKey));
+        Assert.Equal((true, DecisionReason.ExplicitAllow, "youtube.com"), (decision.IsAllowed, decision.Reason, decision.RequestKey));
     }
 
     [Fact]
@@ -94,6 +94,10 @@ public sealed class JsonPolicyStoreTests : IDisposable
         var store = new JsonPolicyStore(PolicyPath);
         store.Update(state => state.Revision = 7);
         store.Update(state => state.Revision = 8);
+        // A locked file is not damaged: the read fails and the latest policy stays.
+        using (new FileStream(PolicyPath, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            Assert.Throws<IOException>(() => new JsonPolicyStore(PolicyPath).Read());
+        Assert.Equal(8, new JsonPolicyStore(PolicyPath).Read().Revision);
         File.WriteAllText(PolicyPath, "{ kapot");
         Assert.Equal(7, new JsonPolicyStore(PolicyPath).Read().Revision);
         File.WriteAllText(PolicyPath, "{ kapot");
