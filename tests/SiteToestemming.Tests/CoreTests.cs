@@ -321,7 +321,7 @@ public sealed class ParentWindowTests
 internal static class TestPaths
 {
     public static string Repository { get; } = FindRepository();
-    public static string Rules => Path.Combine(Repository, "002_SiteToestemmingService", "rules");
+    public static string Rules => Path.Combine(Repository, "SiteToestemming.Service", "rules");
 
     private static string FindRepository()
     {
