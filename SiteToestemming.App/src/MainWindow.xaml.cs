@@ -608,7 +608,7 @@ public partial class MainWindow : Window
         await RunParentActionAsync("Bescherming herstellen…", "repair");
     }
 
-    private bool ConfirmNativeAppChange()
+    private bool ConfirmNativeAppBlock()
     {
         return MessageBox.Show(
             this,
@@ -625,14 +625,14 @@ public partial class MainWindow : Window
             return;
         }
         // Only blocking asks for confirmation. Giving access back goes straight through.
-        if (!app.IsBlocked && !ConfirmNativeAppChange())
+        if (!app.IsBlocked && !ConfirmNativeAppBlock())
         {
             return;
         }
         await RunParentActionAsync(app.IsBlocked ? "Toegang geven…" : "App blokkeren…", app.IsBlocked ? "access-allow" : "access-block", app.Id);
     }
 
-    private async void DisableNativeApps_Click(object sender, RoutedEventArgs e)
+    private async void AllowAllNativeApps_Click(object sender, RoutedEventArgs e)
     {
         if (MessageBox.Show(
             this,
@@ -656,7 +656,7 @@ public partial class MainWindow : Window
             CheckFileExists = true,
             Multiselect = false
         };
-        if (dialog.ShowDialog(this) != true || !ConfirmNativeAppChange())
+        if (dialog.ShowDialog(this) != true || !ConfirmNativeAppBlock())
         {
             return;
         }
@@ -785,8 +785,7 @@ public partial class MainWindow : Window
         {
             var publicKeyPem = await File.ReadAllTextAsync(Path.Combine(AppContext.BaseDirectory, "update-public-key.pem"));
             var verifier = new UpdateManifestVerifier(publicKeyPem, ProductDistribution.Host);
-            var availableUpdate = await new UpdateChecker(_httpClient, verifier, ProductDistribution.ManifestUri, ProductDistribution.Host).CheckAsync(GetCurrentVersion());
-            _availableUpdate = availableUpdate;
+            _availableUpdate = await new UpdateChecker(_httpClient, verifier, ProductDistribution.ManifestUri, ProductDistribution.Host).CheckAsync(GetCurrentVersion());
             UpdateNotesText.Text = _availableUpdate.ReleaseNotes;
             // Release notes are shown only for a newer version that has notes.
             UpdateNotesPanel.Visibility = _availableUpdate.IsNewer && !string.IsNullOrWhiteSpace(_availableUpdate.ReleaseNotes) ? Visibility.Visible : Visibility.Collapsed;
@@ -971,7 +970,7 @@ public partial class MainWindow : Window
             HttpRequestException => "De updateserver is niet bereikbaar. Controleer je internetverbinding en probeer opnieuw.",
             InvalidDataException invalidData => invalidData.Message,
             IOException => "Het updatebestand kon niet worden opgeslagen of gelezen. Probeer opnieuw.",
-            System.ComponentModel.Win32Exception { NativeErrorCode: 1223 } => "Windows heeft de installatie niet bevestigd. Er is niets geïnstalleerd.",
+            Win32Exception { NativeErrorCode: 1223 } => "Windows heeft de installatie niet bevestigd. Er is niets geïnstalleerd.",
             _ => "Bijwerken is niet gelukt. Probeer opnieuw."
         };
     }
@@ -984,7 +983,7 @@ public partial class MainWindow : Window
         exception switch
         {
             OperationCanceledException => "De handeling is geannuleerd. Er is geen nieuwe keuze bevestigd.",
-            System.ComponentModel.Win32Exception { NativeErrorCode: 1223 } => "Windows heeft geen beheerdersbevestiging gekregen. Er is geen nieuwe keuze bevestigd.",
+            Win32Exception { NativeErrorCode: 1223 } => "Windows heeft geen beheerdersbevestiging gekregen. Er is geen nieuwe keuze bevestigd.",
             IOException => "De beveiligingsservice antwoordt niet. Kies Controleren en herstellen. Laat het kinderaccount aangemeld en probeer vanuit het ouderaccount opnieuw.",
             _ => exception.Message
         };

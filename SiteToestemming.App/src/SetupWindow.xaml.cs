@@ -65,8 +65,7 @@ public partial class SetupWindow : Window
 
         try
         {
-            var request = new ControlRequest(Guid.NewGuid().ToString("N"), "listAccounts");
-            var response = await _sendRequest(request);
+            var response = await _sendRequest(new ControlRequest(Guid.NewGuid().ToString("N"), "listAccounts"));
             // The window may have closed during the await; after close the controls are no longer
             // updated.
             if (_closed) return;
@@ -226,19 +225,19 @@ public partial class SetupWindow : Window
 
     private async Task ReadCompletionAsync(WindowsAccountInfo child)
     {
-        ControlResponse snapshot;
+        ControlResponse response;
         try
         {
-            snapshot = await _sendRequest(new ControlRequest(Guid.NewGuid().ToString("N"), "getSnapshot"));
+            response = await _sendRequest(new ControlRequest(Guid.NewGuid().ToString("N"), "getSnapshot"));
         }
         catch (Exception)
         {
             // A failed request becomes an error snapshot, so the completion view shows the
             // unconfirmed state and the retry button instead of throwing.
-            snapshot = ControlResponse.Error("setup-check", "service_unreachable", "De beschermingsstatus is niet bereikbaar.");
+            response = ControlResponse.Error("setup-check", "service_unreachable", "De beschermingsstatus is niet bereikbaar.");
         }
 
-        RenderCompletion(SetupCompletionView.Create(child, snapshot));
+        RenderCompletion(SetupCompletionView.Create(child, response));
     }
 
     private void ShowFeedback(string text)
