@@ -43,26 +43,22 @@ public sealed record AppAccessView(
 
     public static bool OtherChoiceBlocks(ProtectionSnapshot snapshot, string id)
     {
-        var appFiles = snapshot.NativeApps?.FirstOrDefault(
-            (Func<NativeAppPermission, bool>)(app => app.Id == id))?.ProtectedFiles
-            ?? (IReadOnlyList<string>)Array.Empty<string>();
-        var networkFiles = snapshot.AppInternetRules?.FirstOrDefault(
-            (Func<AppInternetPermission, bool>)(app => app.Id == id))?.Executables
-            ?? (IReadOnlyList<string>)Array.Empty<string>();
+        var appFiles = snapshot.NativeApps?.FirstOrDefault(app => app.Id == id)?.ProtectedFiles
+            ?? Array.Empty<string>();
+        var networkFiles = snapshot.AppInternetRules?.FirstOrDefault(app => app.Id == id)?.Executables
+            ?? Array.Empty<string>();
         // Paths compare case-insensitively. If this id has no entries, the set is empty and the
         // method returns false.
         var ownFiles = appFiles.Concat(networkFiles).ToHashSet(StringComparer.OrdinalIgnoreCase);
 
-        var otherWindowsGameStoreBlocks = (snapshot.NativeApps ?? Array.Empty<NativeAppPermission>())
-            .Any((Func<NativeAppPermission, bool>)(app =>
+        var otherAppBlocks = (snapshot.NativeApps ?? Array.Empty<NativeAppPermission>())
+            .Any(app =>
                 app.Id != id && app.IsBlocked &&
-                (app.ProtectedFiles ?? Array.Empty<string>()).Any(
-                    (Func<string, bool>)ownFiles.Contains)));
+                (app.ProtectedFiles ?? Array.Empty<string>()).Any(ownFiles.Contains));
         var otherNetworkBlocks = (snapshot.AppInternetRules ?? Array.Empty<AppInternetPermission>())
-            .Any((Func<AppInternetPermission, bool>)(app =>
-                app.Id != id && app.IsBlocked && app.Executables.Any(
-                    (Func<string, bool>)ownFiles.Contains)));
+            .Any(app =>
+                app.Id != id && app.IsBlocked && app.Executables.Any(ownFiles.Contains));
 
-        return otherWindowsGameStoreBlocks || otherNetworkBlocks;
+        return otherAppBlocks || otherNetworkBlocks;
     }
 }

@@ -1,5 +1,3 @@
-using System.Text.Json.Serialization;
-
 namespace SiteToestemming.Core;
 
 public sealed class PolicyState

@@ -1,5 +1,3 @@
-using System.Text.Json.Serialization;
-
 namespace SiteToestemming.Core;
 
 public sealed record HealthItem(string Id, bool IsHealthy, string DutchMessage);
