@@ -41,7 +41,7 @@ internal static class AppFileDiscovery
             // "name_*" pattern.
             foreach (var package in app.PackageNames.Where(name => !name.Contains('*')))
             {
-                foreach (var packageRoot in Directories(Path.Combine(folder, @"WindowsApps"), package + "_*"))
+                foreach (var packageRoot in Directories(Path.Combine(folder, "WindowsApps"), package + "_*"))
                     roots.Add(packageRoot);
             }
         }
@@ -115,8 +115,8 @@ internal static class AppFileDiscovery
         // directly on Desktop or in Downloads.
         if (app.Id == "minecraft")
         {
-            var runtimes = Path.Combine(home, "AppData", "Roaming", ".minecraft", "versions");
-            foreach (var directory in Directories(runtimes, "*"))
+            var versions = Path.Combine(home, "AppData", "Roaming", ".minecraft", "versions");
+            foreach (var directory in Directories(versions, "*"))
                 foreach (var file in Files(directory, "*.jar")) Consider(file);
             foreach (var folder in new[] { "Desktop", "Downloads" })
                 foreach (var candidate in Files(Path.Combine(home, folder), "SKlauncher*")

@@ -253,8 +253,7 @@ public sealed class AppInternetManager
         if (next.Count > 40) throw new InvalidOperationException(
             "Er zijn maximaal 40 internet-appkeuzes mogelijk.");
         var before = Load<AppNetworkFilter[]>(_ledger) ?? [];
-        var currentUnchanged = Hash(_platform.Read()) == Hash(before);
-        if (!currentUnchanged) throw new InvalidOperationException(
+        if (Hash(_platform.Read()) != Hash(before)) throw new InvalidOperationException(
             "Andere netwerkregels aangetroffen in de eigen regelgroep; deze worden niet overschreven.");
         var nextState = new PolicyState { ChildAccountSid = state.ChildAccountSid, AppInternetRules = next };
         var expected = Build(nextState);
@@ -333,15 +332,15 @@ public sealed class AppInternetManager
         if (executables.Length > 0) RequireChild(state);
         foreach (var executable in executables)
         {
-            var appHash = _platform.Identify(executable);
+            var appId = _platform.Identify(executable);
             foreach (var layer in WindowsAppNetworkPlatform.Layers)
             {
                 // The key depends only on account, layer and the executable's identity. Two paths
                 // with the same identity give one rule per layer, and the same choices always give
                 // the same keys.
                 var key = new Guid(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(
-                    state.ChildAccountSid + "|" + layer + "|" + Convert.ToHexString(appHash)))[..16]);
-                if (rules.All(rule => rule.Key != key)) rules.Add(new(key, layer, state.ChildAccountSid, appHash));
+                    state.ChildAccountSid + "|" + layer + "|" + Convert.ToHexString(appId)))[..16]);
+                if (rules.All(rule => rule.Key != key)) rules.Add(new(key, layer, state.ChildAccountSid, appId));
             }
         }
         return rules;
@@ -364,8 +363,8 @@ public sealed class AppInternetManager
                 // The failure is also stored on disk, so it survives a restart until an action
                 // succeeds.
                 try { Save(_failure, new { Failed = true }); }
-                catch (Exception safety) { throw new InvalidOperationException("Internet-appactie mislukt: " + error.Message +
-                    " Foutstatus kon niet worden opgeslagen.", new AggregateException(error, safety)); }
+                catch (Exception saveError) { throw new InvalidOperationException("Internet-appactie mislukt: " + error.Message +
+                    " Foutstatus kon niet worden opgeslagen.", new AggregateException(error, saveError)); }
                 throw;
             }
         }

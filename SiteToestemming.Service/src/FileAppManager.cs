@@ -12,9 +12,9 @@ namespace SiteToestemming.Service;
 /// </summary>
 internal sealed class FileAppManager
 {
-    private const string Id = "nativeApps";
+    private const string HealthId = "nativeApps";
     private readonly object _gate = new();
-    private readonly BackgroundHealthProbe _probe = new(Id, "Appbestanden worden op de achtergrond gecontroleerd; appblokkade is nog niet bevestigd.");
+    private readonly BackgroundHealthProbe _probe = new(HealthId, "Appbestanden worden op de achtergrond gecontroleerd; appblokkade is nog niet bevestigd.");
     private readonly IPolicyStore _store;
     private readonly IFileAppPlatform _platform;
     private readonly string _ledger, _pending, _failure;
@@ -111,7 +111,7 @@ internal sealed class FileAppManager
     public HealthItem Evaluate(bool force)
     {
         // Does not wait, so a health request never blocks behind a running change.
-        if (!Monitor.TryEnter(_gate)) return new(Id, false, "Appwijziging loopt; appblokkade is nog niet bevestigd.");
+        if (!Monitor.TryEnter(_gate)) return new(HealthId, false, "Appwijziging loopt; appblokkade is nog niet bevestigd.");
         try
         {
             if (force || _cached is null || DateTimeOffset.UtcNow - _checked >= TimeSpan.FromSeconds(15))
@@ -129,7 +129,7 @@ internal sealed class FileAppManager
         var state = _store.Read();
         if (!_failed && Blocked(state.NativeApps).Length == 0
             && !File.Exists(_ledger) && !File.Exists(_pending) && !File.Exists(_failure))
-            return new(Id, true, "Geen appblokkade gekozen; alleen de websitebescherming geldt.");
+            return new(HealthId, true, "Geen appblokkade gekozen; alleen de websitebescherming geldt.");
         return _probe.Get(state.Revision, () => Check(recover: false));
     }
 
@@ -138,24 +138,24 @@ internal sealed class FileAppManager
         try
         {
             if (recover) Recover();
-            else if (File.Exists(_pending)) return new(Id, false,
+            else if (File.Exists(_pending)) return new(HealthId, false,
                 "Een appwijziging is bezig of onderbroken. Wacht op het resultaat of kies Controleren en herstellen; appblokkade is niet bevestigd.");
-            if (_failed || File.Exists(_failure)) return new(Id, false,
+            if (_failed || File.Exists(_failure)) return new(HealthId, false,
                 "De laatste appactie is mislukt. Kies de app opnieuw of geef expliciet toegang.");
             var paths = Blocked(_store.Read().NativeApps);
             var owned = Load<AppFileRule[]>(_ledger) ?? [];
-            if (paths.Length == 0 && owned.Length == 0) return new(Id, true, "Geen appblokkade gekozen; alleen de websitebescherming geldt.");
+            if (paths.Length == 0 && owned.Length == 0) return new(HealthId, true, "Geen appblokkade gekozen; alleen de websitebescherming geldt.");
             // The ledger must cover exactly the chosen files, and each must still be the same file
             // with the blocked security.
             var ok = new HashSet<string>(owned.Select(rule => rule.Path), StringComparer.OrdinalIgnoreCase).SetEquals(paths)
                 && owned.All(rule => _platform.Capture(rule.Path) is var file && file.Identity == rule.Identity && file.Security == rule.Blocked);
-            return new(Id, ok, ok
+            return new(HealthId, ok, ok
                 ? $"Startblokkade ingesteld op {owned.Length} appbestanden, alleen voor het kinderaccount. Controleer het openen vanuit het kinderaccount."
                 : "Een geblokkeerd appbestand is vervangen of gewijzigd. Kies Controleren en herstellen.");
         }
         catch (Exception error)
         {
-            return new(Id, false, "Appblokkade niet bevestigd: " + error.Message);
+            return new(HealthId, false, "Appblokkade niet bevestigd: " + error.Message);
         }
     }
 
@@ -271,10 +271,10 @@ internal sealed class FileAppManager
             {
                 _failed = true;
                 try { AppInternetManager.Save(_failure, new { Failed = true }); }
-                catch (Exception safety)
+                catch (Exception saveError)
                 {
                     throw new InvalidOperationException("Appactie mislukt: " + error.Message + " Foutstatus kon niet worden opgeslagen.",
-                        new AggregateException(error, safety));
+                        new AggregateException(error, saveError));
                 }
                 throw;
             }

@@ -116,8 +116,7 @@ public sealed class NativeAppManager {
         }
         lock (_gate) {
             if (!File.Exists(_backupPath)) return;
-            var current = _platform.Read();
-            ValidateOwnership(current);
+            ValidateOwnership(_platform.Read());
             var backup = File.ReadAllText(_backupPath);
             _platform.Apply(backup);
             if (NativeAppPolicy.Fingerprint(_platform.Read().LocalPolicy) != NativeAppPolicy.Fingerprint(backup)) throw new InvalidOperationException("De oorspronkelijke Windows-appregels zijn niet hersteld. Verwijderen is gestopt.");
@@ -136,10 +135,10 @@ public sealed class NativeAppManager {
             try {
                 if (selected) RequireChild(state);
                 var expected = NativeAppPolicy.Fingerprint(selected ? NativeAppPolicy.Build(state.ChildAccountSid, state.NativeApps.Values) : File.ReadAllText(_backupPath));
-                var platform = _platform.Read();
+                var current = _platform.Read();
                 // With nothing blocked, only the restored policy is compared. The app service
                 // state does not matter then.
-                var ok = (!selected || (platform.ServiceRunning && platform.ServiceAutomatic)) && NativeAppPolicy.Fingerprint(platform.LocalPolicy) == expected && NativeAppPolicy.Fingerprint(platform.EffectivePolicy) == expected;
+                var ok = (!selected || (current.ServiceRunning && current.ServiceAutomatic)) && NativeAppPolicy.Fingerprint(current.LocalPolicy) == expected && NativeAppPolicy.Fingerprint(current.EffectivePolicy) == expected;
                 _cachedHealth = new("nativeApps", ok, ok
                     ? selected ? "Windows-appregels en appservice zijn ingesteld. Controleer het openen vanuit het kinderaccount." : "Appblokkade is uitgeschakeld; de oorspronkelijke Windows-appregels zijn hersteld."
                     : "Appblokkade heeft aandacht nodig. Kies Controleren en herstellen.");
@@ -225,8 +224,8 @@ public sealed class NativeAppManager {
     private IEnumerable<string> FindPresetFiles(NativeAppDefinition app) {
         // If the profile key or its ProfileImagePath is missing, only the Program Files roots are
         // searched.
-        using var profileList = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\ProfileList\" + _store.Read().ChildAccountSid);
-        var profile = profileList?.GetValue("ProfileImagePath") as string;
+        using var profileKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\ProfileList\" + _store.Read().ChildAccountSid);
+        var profile = profileKey?.GetValue("ProfileImagePath") as string;
         var roots = new List<string>();
         foreach (var programFiles in new[] { Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86) })
             foreach (var name in new[] { "Steam", "Epic Games", "CurseForge", "Overwolf", "Discord" }) roots.Add(Path.Combine(programFiles, name));

@@ -1,4 +1,3 @@
-using System.Collections;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
@@ -46,39 +45,39 @@ sealed class WindowsAppNetworkPlatform(ServiceOptions options) : IAppNetworkPlat
     public IReadOnlyList<string> Discover(NativeAppDefinition app, string childSid)
     {
         Guard();
-        using var profiles = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\ProfileList\" + childSid);
+        using var profileKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\ProfileList\" + childSid);
         // Without a ProfileList entry for the SID there is no home folder to search, so discovery
         // stops.
-        var home = profiles?.GetValue("ProfileImagePath") as string ?? throw new InvalidOperationException("Kinderprofiel is niet gevonden.");
+        var home = profileKey?.GetValue("ProfileImagePath") as string ?? throw new InvalidOperationException("Kinderprofiel is niet gevonden.");
         return DiscoverFiles(app, home, [Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86)]);
     }
-    internal static IReadOnlyList<string> DiscoverFiles(NativeAppDefinition app, string home, IReadOnlyList<string> programs)
+    internal static IReadOnlyList<string> DiscoverFiles(NativeAppDefinition app, string home, IReadOnlyList<string> programFolders)
     {
-        var found = AppFileDiscovery.Find(app, home, programs).Where(p => Path.GetExtension(p).Equals(".exe", StringComparison.OrdinalIgnoreCase)).ToList();
+        var found = AppFileDiscovery.Find(app, home, programFolders).Where(p => Path.GetExtension(p).Equals(".exe", StringComparison.OrdinalIgnoreCase)).ToList();
         if (app.Id == "minecraft")
         {
             var runtime = Path.Combine(home, "AppData", "Roaming", ".minecraft", "runtime");
-            var questions = new Queue<(string Path, int Depth)>();
-            questions.Enqueue((runtime, 0));
+            var queue = new Queue<(string Path, int Depth)>();
+            queue.Enqueue((runtime, 0));
             var timer = Stopwatch.StartNew();
             int steps = 0;
-            while (questions.TryDequeue(out var question))
+            while (queue.TryDequeue(out var current))
             {
                 // Directories and enqueued children share one budget of 500 steps and 3 seconds,
                 // so a large or looping tree fails fast instead of stalling the service.
                 if (++steps > 500 || timer.Elapsed > TimeSpan.FromSeconds(3)) throw new InvalidOperationException("Minecraft-runtime zoeken duurt te lang. Kies de eigen javaw.exe via Netwerkprogramma toevoegen.");
                 // Links and junctions anywhere above the path are skipped, so the search stays
                 // inside real folders under the profile.
-                if (!Directory.Exists(question.Path) || WindowsFileAppPlatform.HasReparseAncestor(question.Path)) continue;
-                if (Path.GetFileName(question.Path).Equals("bin", StringComparison.OrdinalIgnoreCase))
-                    foreach (var name in new[] { "java.exe", "javaw.exe" }) { var path = Path.Combine(question.Path, name); if (File.Exists(path) && !WindowsFileAppPlatform.HasReparseAncestor(path)) found.Add(path); }
+                if (!Directory.Exists(current.Path) || WindowsFileAppPlatform.HasReparseAncestor(current.Path)) continue;
+                if (Path.GetFileName(current.Path).Equals("bin", StringComparison.OrdinalIgnoreCase))
+                    foreach (var name in new[] { "java.exe", "javaw.exe" }) { var path = Path.Combine(current.Path, name); if (File.Exists(path) && !WindowsFileAppPlatform.HasReparseAncestor(path)) found.Add(path); }
                 // The runtime folder is depth 0. A folder at depth 5 is still checked for a bin
                 // with java, but its children are not queued.
-                if (question.Depth < 5)
-                    foreach (var child in Directory.EnumerateDirectories(question.Path))
+                if (current.Depth < 5)
+                    foreach (var child in Directory.EnumerateDirectories(current.Path))
                     {
                         if (++steps > 500 || timer.Elapsed > TimeSpan.FromSeconds(3)) throw new InvalidOperationException("Te veel Minecraft-runtime-mappen; kies de eigen javaw.exe afzonderlijk.");
-                        questions.Enqueue((child, question.Depth + 1));
+                        queue.Enqueue((child, current.Depth + 1));
                     }
             }
         }
