@@ -304,7 +304,7 @@ public sealed class ControlRequestDispatcher
         {
             // A caller who is not the configured child gets a not-configured status with no
             // requests or attempts.
-            return new ChildStatus(false, _health.Version, null, Array.Empty<ChildRequestStatus>(), (IReadOnlyList<ChildBlockedAttempt>?)null);
+            return new ChildStatus(false, _health.Version, null, Array.Empty<ChildRequestStatus>(), null);
         }
 
         var childSid = policy.ChildAccountSid;
@@ -376,7 +376,7 @@ public sealed class ControlRequestDispatcher
         var state = _store.Read();
         var decision = _engine.Evaluate(state, domain);
         // A rule's own display name is looked up only when an explicit rule decided the result.
-        string? displayName = decision.Reason is DecisionReason.ExplicitBlock or DecisionReason.ExplicitAllow &&
+        string? blockingRuleName = decision.Reason is DecisionReason.ExplicitBlock or DecisionReason.ExplicitAllow &&
             state.Rules.TryGetValue(decision.RequestKey, out var rule)
             ? rule.DisplayName
             : null;
@@ -387,17 +387,9 @@ public sealed class ControlRequestDispatcher
             decision.IsAllowed,
             decision.Reason,
             decision.Category,
-            displayName,
+            blockingRuleName,
             state.Revision);
-        return new ControlResponse(
-            request.RequestId,
-            true,
-            null,
-            null,
-            null,
-            null,
-            null,
-            result);
+        return new ControlResponse(request.RequestId, true, WebsiteCheck: result);
     }
 
     private ControlResponse AllowPendingRequest(ControlRequest request)

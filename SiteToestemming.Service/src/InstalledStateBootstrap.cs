@@ -8,7 +8,7 @@ namespace SiteToestemming.Service;
 /// </summary>
 public static class InstalledStateBootstrap
 {
-    private const string PolicyFileName = "policy.json";
+    internal const string PolicyFileName = "policy.json";
 
     public static int Run()
     {

@@ -28,7 +28,7 @@ builder.Services.AddSingleton<CategoryRuleSet>(_ => CategoryRuleSet.LoadVerified
 builder.Services.AddSingleton<PolicyEngine>();
 builder.Services.AddSingleton<TimeProvider>(TimeProvider.System);
 builder.Services.AddSingleton<PolicyMutator>();
-builder.Services.AddSingleton<IPolicyStore>(_ => new JsonPolicyStore(Path.Combine(options.DataDirectory, "policy.json")));
+builder.Services.AddSingleton<IPolicyStore>(_ => new JsonPolicyStore(Path.Combine(options.DataDirectory, InstalledStateBootstrap.PolicyFileName)));
 builder.Services.AddSingleton<HttpConnectProxy>();
 builder.Services.AddSingleton<BlockedAttemptRegistry>();
 builder.Services.AddSingleton<BrowserPolicyManager>();

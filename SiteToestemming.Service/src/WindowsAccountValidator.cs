@@ -31,7 +31,7 @@ public sealed class WindowsAccountValidator
     {
         var accounts = new List<WindowsAccountInfo>();
         nuint resumeHandle = 0;
-        int result = Success;
+        int result;
         do
         {
             // MoreData still returns a filled buffer; resumeHandle carries the position into the
@@ -49,7 +49,7 @@ public sealed class WindowsAccountValidator
                     if (string.IsNullOrWhiteSpace(userName)) continue;
                     try
                     {
-                        if (IsAdministratorsGroup(GetLocalGroups(userName))) continue;
+                        if (ContainsAdministratorsGroup(GetLocalGroups(userName))) continue;
                         string sid = ((SecurityIdentifier)new NTAccount(Environment.MachineName, userName).Translate(typeof(SecurityIdentifier))).Value;
                         using var profileKey = Registry.LocalMachine.OpenSubKey($@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\ProfileList\{sid}");
                         // A ProfileList entry with ProfileImagePath appears once the account has
@@ -74,13 +74,13 @@ public sealed class WindowsAccountValidator
         string userName = ((NTAccount)new SecurityIdentifier(sidValue).Translate(typeof(NTAccount))).Value;
         // Translate returns "MACHINE\name"; only the part after the last backslash goes to
         // NetUserGetLocalGroups, e.g. "PC\kind" becomes "kind".
-        if (IsAdministratorsGroup(GetLocalGroups(userName[(userName.LastIndexOf('\\') + 1)..]))) throw new ArgumentException("Kies het standaardaccount van je kind, niet een beheerder.");
+        if (ContainsAdministratorsGroup(GetLocalGroups(userName[(userName.LastIndexOf('\\') + 1)..]))) throw new ArgumentException("Kies het standaardaccount van je kind, niet een beheerder.");
         using var profileKey = Registry.LocalMachine.OpenSubKey($@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\ProfileList\{sidValue}");
         if (profileKey?.GetValue("ProfileImagePath") is not string) throw new ArgumentException("Meld eerst één keer aan op het account van je kind en probeer het daarna opnieuw.");
         using var userKey = Registry.Users.OpenSubKey(sidValue) ?? throw new ArgumentException("Meld één keer aan op het kinderaccount en laat het account aangemeld tijdens de installatie.");
     }
 
-    private static bool IsAdministratorsGroup(IEnumerable<string> groups)
+    private static bool ContainsAdministratorsGroup(IEnumerable<string> groups)
     {
         // The Administrators group name differs by Windows language, so it is resolved from the
         // well-known SID instead of being written as text.
